@@ -1,0 +1,8 @@
+namespace DALMELIN
+{
+    public enum Protocol
+    {
+        None,
+        Tcp
+    }
+}
