@@ -7,10 +7,15 @@ using Xunit;
 namespace Tests
 {
     // Loggers keeps one static table: each test has its own title and folder.
-    public class LoggersTests
+    public class LoggersTests : IDisposable
     {
         private readonly string mFolder = Path.Combine(Path.GetTempPath(), "logs-" + Guid.NewGuid().ToString("N"));
         private readonly string mTitle = "T" + Guid.NewGuid().ToString("N");
+
+        public void Dispose()
+        {
+            Directory.Delete(mFolder, true);
+        }
 
         private string DayFile(int nDaysAgo)
         {
