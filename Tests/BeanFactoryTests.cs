@@ -107,6 +107,25 @@ namespace Tests
         }
 
         [Fact]
+        public void ADDPORT_SameNumberReplacesStoredPortsDevices()
+        {
+            SerialPort1 port5 = NewPort(5, Protocol.Tcp);
+            SerialPort1 oldPort6 = NewPort(6, Protocol.Tcp);
+            BeanFactory.ADDPORT(port5);
+            BeanFactory.ADDPORT(oldPort6);
+            SerialPort1 newPort6 = NewPort(6, Protocol.Tcp);
+            newPort6.BAUDRATE = 115200;
+
+            Assert.True(BeanFactory.ADDPORT(newPort6));
+
+            Assert.Same(newPort6, BeanFactory.VirtualPorts[6]);
+            Assert.Equal(-1, mVspe.vspe_destroyDevice(oldPort6.PORTDEVICENUM));
+            Assert.Equal(-1, mVspe.vspe_destroyDevice(oldPort6.PROTOCOLDEVICENUM));
+            Assert.Equal(0, mVspe.vspe_destroyDevice(port5.PORTDEVICENUM));
+            Assert.Equal(0, mVspe.vspe_destroyDevice(port5.PROTOCOLDEVICENUM));
+        }
+
+        [Fact]
         public void DELETEPORT_DestroysDevicesAndForgetsPort()
         {
             SerialPort1 oPort = NewPort(3, Protocol.Tcp);

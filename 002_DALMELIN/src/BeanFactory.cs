@@ -34,12 +34,15 @@ namespace DALMELIN
 					// The key is removed before CreatePort, so a failed re-create leaves the port
 					// untracked and returns false.
 					VirtualPorts.Remove(oPort.PORTNUMBER);
-					beanPort = null;
 					try 
 					{
-						// The old device is destroyed by the new object's device number, not the
-						// stored one; a failure here is logged and creation still goes ahead.
-						vspe.vspe_destroyDevice(oPort.PORTDEVICENUM);
+						// The stored port's devices are destroyed; a failure here is logged and
+						// creation still goes ahead.
+						vspe.vspe_destroyDevice(beanPort.PORTDEVICENUM);
+						if (beanPort.PROTOCOL != Protocol.None)
+						{
+							vspe.vspe_destroyDevice(beanPort.PROTOCOLDEVICENUM);
+						}
 					} 
 					catch (Exception e) 
 					{
