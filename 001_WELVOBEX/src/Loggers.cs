@@ -265,8 +265,7 @@ namespace WELVOBEX
                 {
                     // Compares calendar days. On the first write of a new day, old logs are
                     // pruned. In DAY mode the next day's file is opened here. In HOUR mode the
-                    // hour check below opens the file, since the hour also changes at midnight (23
-                    // to 00).
+                    // hour check below opens the file, since it compares the date too.
                     if (DateTime.Now.Date.ToString("yyyyMMdd") != mLogCreateDate.ToString("yyyyMMdd"))
                     {
                         DeleteOldLogFile();
@@ -279,9 +278,10 @@ namespace WELVOBEX
 
                     if (LogMode == eLogMode.HOUR)
                     {
-                        // Only the two-digit hour is compared. A change from 09 to 10 opens a new
-                        // file named "<title>_yyyy-MM-dd 10.log" inside that day's folder.
-                        if (DateTime.Now.ToString("HH") != mLogCreateDate.ToString("HH"))
+                        // Date and hour are compared, so the same hour a day later opens a new file
+                        // too. A change from 09 to 10 opens "<title>_yyyy-MM-dd 10.log" inside
+                        // that day's folder.
+                        if (DateTime.Now.ToString("yyyyMMddHH") != mLogCreateDate.ToString("yyyyMMddHH"))
                         {
                             CreateToDayLogger();
                         }
