@@ -104,6 +104,8 @@ namespace Tests
             Assert.False(BeanFactory.ADDPORT(oPort));
 
             Assert.False(BeanFactory.VirtualPorts.ContainsKey(oPort.PORTNUMBER));
+            // The Connector made before the failed TcpServer is destroyed again
+            Assert.Equal(-1, mVspe.vspe_destroyDevice(oPort.PORTDEVICENUM));
         }
 
         [Fact]

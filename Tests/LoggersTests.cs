@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using WELVOBEX;
 using Xunit;
 
@@ -119,6 +120,10 @@ namespace Tests
         [Fact]
         public void GetLogger_FindsRegisteredLoggers()
         {
+            // Before any AddLogger there is no table
+            typeof(Loggers).GetField("mHsLoggers", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            Assert.Empty(Loggers.GetLoggers());
+
             Loggers.AddLogger(mFolder, mTitle, 30, Loggers.eLogMode.DAY);
             Loggers.Logger logger = Loggers.GetLogger(mTitle);
 

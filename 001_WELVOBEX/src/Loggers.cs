@@ -371,7 +371,7 @@ namespace WELVOBEX
             {
                 Console.WriteLine(eEx.StackTrace);
             }
-            return new Logger[mHsLoggers.Count];
+            return new Logger[mHsLoggers == null ? 0 : mHsLoggers.Count];
         }
     }//class
 }//namespace

@@ -81,8 +81,8 @@ namespace DALMELIN
 
                 if (iRet != -1)
                 {
-                    // The connector's device number is kept even if the TCP server below fails, in
-                    // which case the method returns false.
+                    // If the TCP server below fails, the connector is destroyed again and the
+                    // method returns false.
                     oPort.PORTDEVICENUM = iRet;
 
                     string strInfo = oPort.REMOTEIP + ";" + oPort.REMOTEPORT + ";" + oPort.PORTNUMBER + ";";
@@ -105,6 +105,7 @@ namespace DALMELIN
                         oPort.PROTOCOLDEVICENUM = iRet;
                         return true;
                     }
+                    vspe.vspe_destroyDevice(oPort.PORTDEVICENUM);
                 }
             }
             catch (Exception e) 
