@@ -72,7 +72,6 @@ namespace DALMELIN
 		private static bool CreatePort(SerialPort1 oPort)
 		{
 			int iRet = -1;
-			string strBaud = string.Empty;
 			string strSetting = string.Empty;
 
             try
@@ -85,7 +84,6 @@ namespace DALMELIN
                     // method returns false.
                     oPort.PORTDEVICENUM = iRet;
 
-                    string strInfo = oPort.REMOTEIP + ";" + oPort.REMOTEPORT + ";" + oPort.PORTNUMBER + ";";
                     if (oPort.PROTOCOL == Protocol.Tcp)
                     {
                         strSetting = string.Format("{0},0,{1},{2},{3},{4}",
@@ -175,13 +173,11 @@ namespace DALMELIN
 		
 		public static void RECONNECTION(System.Collections.Hashtable htPort)
 		{
-			string strHost = string.Empty; 
-			string strPort = string.Empty;
 			// Each client is closed before reopening so that no old connection stays open.
-			foreach (SerialPort1 var in htPort.Values)
+			foreach (SerialPort1 oPort in htPort.Values)
 			{
-				var.CloseEtherNetClient();
-				var.OpenEtherNetClient();
+				oPort.CloseEtherNetClient();
+				oPort.OpenEtherNetClient();
 			}
 		}
 	}
