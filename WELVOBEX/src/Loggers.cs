@@ -130,11 +130,11 @@ namespace WELVOBEX
                     if (!System.IO.Directory.Exists(LogFolder))
                         return;
 
-                    string[] fiels = System.IO.Directory.GetFiles(LogFolder);
+                    string[] files = System.IO.Directory.GetFiles(LogFolder);
 
                     if (LogMode == eLogMode.DAY)
                     {
-                        foreach (string fi in fiels)
+                        foreach (string fi in files)
                         {
                             System.IO.FileInfo fileInfo = new System.IO.FileInfo(fi);
 
@@ -173,8 +173,8 @@ namespace WELVOBEX
                     {
                         // In HOUR mode the logs sit in per-day folders named yyyy-MM-dd. Whole
                         // folders are deleted, with everything inside them.
-                        fiels = System.IO.Directory.GetDirectories(LogFolder);
-                        foreach (string fi in fiels)
+                        files = System.IO.Directory.GetDirectories(LogFolder);
+                        foreach (string fi in files)
                         {
                             System.IO.DirectoryInfo dirInfo = new System.IO.DirectoryInfo(fi);
 
